@@ -1,0 +1,68 @@
+using System;
+using System.Windows.Forms;
+using Microsoft.Win32;
+
+class Program
+{
+    // 2026-05-17 — Self-update. On launch the exe asks the server for a
+    // version number; if it differs from this build it downloads the new exe,
+    // swaps itself out and restarts. Zero user action.
+    const string VERSION = "18";
+    const string BASE = "https://launcher-host.example/gameroom/launcher/";
+
+    static void SelfUpdate()
+    {
+        try
+        {
+            string remote;
+            using (var wc = new System.Net.WebClient())
+                remote = wc.DownloadString(BASE + "version.txt").Trim();
+            if (string.IsNullOrEmpty(remote) || remote == VERSION) return; // up to date
+            string current = Application.ExecutablePath;
+            string dir = System.IO.Path.GetDirectoryName(current);
+            string incoming = System.IO.Path.Combine(dir, "JaldaVia_update.exe");
+            using (var wc = new System.Net.WebClient())
+                wc.DownloadFile(BASE + "JaldaVia.exe", incoming);
+            if (!System.IO.File.Exists(incoming) || new System.IO.FileInfo(incoming).Length < 10000) return;
+            // Windows will not overwrite a running exe - a temp cmd script waits,
+            // swaps the file in, relaunches, then deletes itself.
+            string bat = System.IO.Path.Combine(dir, "gd_update.bat");
+            // '%' is special in batch files and must be doubled to stay literal.
+            string batIncoming = incoming.Replace("%", "%%");
+            string batCurrent = current.Replace("%", "%%");
+            System.IO.File.WriteAllText(bat,
+                "@echo off\r\nping 127.0.0.1 -n 2 >nul\r\n" +
+                "move /y \"" + batIncoming + "\" \"" + batCurrent + "\" >nul\r\n" +
+                "start \"\" \"" + batCurrent + "\"\r\ndel \"%~f0\"\r\n");
+            var psi = new System.Diagnostics.ProcessStartInfo(bat);
+            psi.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
+            psi.UseShellExecute = true;
+            psi.WorkingDirectory = dir;
+            System.Diagnostics.Process.Start(psi);
+            Environment.Exit(0);
+        }
+        catch { /* offline / error: just run the current version */ }
+    }
+
+    [STAThread]
+    static void Main()
+    {
+        try { System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12; } catch { }
+        SelfUpdate();
+        // 2026-05-08 — Force IE11 rendering for this exe so embedded browser
+        // content respects modern CSS/HTML. Cost: one HKCU registry write per
+        // run, idempotent.
+        try {
+            string exe = System.IO.Path.GetFileName(Application.ExecutablePath);
+            using (var key = Registry.CurrentUser.CreateSubKey(
+                @"Software\Microsoft\Internet Explorer\Main\FeatureControl\FEATURE_BROWSER_EMULATION"))
+            {
+                key.SetValue(exe, 11001, RegistryValueKind.DWord);
+            }
+        } catch { /* HKCU write rarely fails; ignore */ }
+        try { System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12; } catch { }
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.Run(new MainForm());
+    }
+}
