@@ -13,7 +13,8 @@ using System.Security.Cryptography;
 [ComVisible(true)]
 public class Bridge
 {
-    const string BASEURL = "https://gameroom.example/gameroom/";
+    // the game's web server; JALDAVIA_SERVER points the launcher at another one
+    static string BASEURL { get { return Environment.GetEnvironmentVariable("JALDAVIA_SERVER") ?? "https://gameroom.example/gameroom/"; } }
     string root;
     Form frm;
 
@@ -298,7 +299,7 @@ public class Bridge
     }
 
     // ----- launch -----
-    // sub = realm folder, port = login port, acct = account name written to Config.wtf
+    // sub = realm folder, port = login port, acct = account name written to Config.wtf, pass = typed into the client after delay ms
     public void Play(string sub, int port, string acct, string pass, int delay)
     {
         string exe = Resolve(sub);
@@ -316,7 +317,10 @@ public class Bridge
         psi.WorkingDirectory = dir;
         psi.UseShellExecute = true;
         try {
-            System.Diagnostics.Process.Start(psi);
+            System.Diagnostics.Process proc = System.Diagnostics.Process.Start(psi);
+            // sign in: after `delay` ms, off the window's thread, bring the client to the front and type the password
+            if (!string.IsNullOrEmpty(pass) && proc != null)
+                new System.Threading.Thread(delegate() { try { System.Threading.Thread.Sleep(delay); ForceForeground(proc.MainWindowHandle); SendKeys.SendWait(EscKeys(pass) + "{ENTER}"); } catch {} }) { IsBackground = true }.Start();
         } catch {
             MessageBox.Show("Could not launch:\n" + exe, "JaldaVia");
         }

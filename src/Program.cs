@@ -8,7 +8,8 @@ class Program
     // version number; if it differs from this build it downloads the new exe,
     // swaps itself out and restarts. Zero user action.
     const string VERSION = "18";
-    const string BASE = "https://launcher-host.example/gameroom/launcher/";
+    // where version.txt and the exe are; JALDAVIA_UPDATE_URL points the self-update at another server
+    static string BASE { get { return Environment.GetEnvironmentVariable("JALDAVIA_UPDATE_URL") ?? "https://launcher-host.example/gameroom/launcher/"; } }
 
     static void SelfUpdate()
     {
