@@ -93,16 +93,17 @@ public class Bridge
     {
         string result = "";
         try {
-            OpenFileDialog dlg = new OpenFileDialog();
-            dlg.Title = "Select WoW.exe for " + sub;
-            dlg.Filter = "WoW client (Wow.exe;Wow-64.exe)|Wow.exe;Wow-64.exe;WoW.exe|Executables (*.exe)|*.exe|All files (*.*)|*.*";
-            dlg.CheckFileExists = true;
-            dlg.RestoreDirectory = true;
-            try { if (root != null && Directory.Exists(root)) dlg.InitialDirectory = root; } catch {}
-            DialogResult dr = (frm != null) ? dlg.ShowDialog(frm) : dlg.ShowDialog();
-            if (dr == DialogResult.OK && !string.IsNullOrEmpty(dlg.FileName)) {
-                result = dlg.FileName;
-                SetPathValue(sub, result);
+            using (OpenFileDialog dlg = new OpenFileDialog()) {
+                dlg.Title = "Select WoW.exe for " + sub;
+                dlg.Filter = "WoW client (Wow.exe;Wow-64.exe)|Wow.exe;Wow-64.exe;WoW.exe|Executables (*.exe)|*.exe|All files (*.*)|*.*";
+                dlg.CheckFileExists = true;
+                dlg.RestoreDirectory = true;
+                try { if (root != null && Directory.Exists(root)) dlg.InitialDirectory = root; } catch {}
+                DialogResult dr = (frm != null) ? dlg.ShowDialog(frm) : dlg.ShowDialog();
+                if (dr == DialogResult.OK && !string.IsNullOrEmpty(dlg.FileName)) {
+                    result = dlg.FileName;
+                    SetPathValue(sub, result);
+                }
             }
         } catch (Exception ex) {
             try { MessageBox.Show("Path picker error:\n" + ex.Message, "JaldaVia"); } catch {}
@@ -175,7 +176,7 @@ public class Bridge
                 string d = System.IO.Path.GetDirectoryName(exe);
                 try { System.IO.File.Delete(System.IO.Path.Combine(d, ".gd_addons_ver")); } catch {}
                 SyncAddons(d, realm[1]);
-                done++;
+                if (System.IO.File.Exists(System.IO.Path.Combine(d, ".gd_addons_ver"))) done++; // the stamp comes back only when the pack was pulled
             }
         } catch {}
         return "Synced " + done + " client(s).";

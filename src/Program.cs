@@ -6,10 +6,12 @@ class Program
 {
     // 2026-05-17 — Self-update. On launch the exe asks the server for a
     // version number; if it differs from this build it downloads the new exe,
-    // swaps itself out and restarts. Zero user action.
+    // checks the publisher's signature, swaps itself out and restarts. Zero user action.
     const string VERSION = "18";
     // where version.txt and the exe are; JALDAVIA_UPDATE_URL points the self-update at another server
     static string BASE { get { return Environment.GetEnvironmentVariable("JALDAVIA_UPDATE_URL") ?? "https://launcher-host.example/gameroom/launcher/"; } }
+    // the publisher's public key (RSAKeyValue XML) that each update's signature must match; JALDAVIA_UPDATE_KEY sets it, and without one no update is installed
+    static string UPDATE_KEY { get { return Environment.GetEnvironmentVariable("JALDAVIA_UPDATE_KEY") ?? ""; } }
 
     static void SelfUpdate()
     {
@@ -25,6 +27,13 @@ class Program
             using (var wc = new System.Net.WebClient())
                 wc.DownloadFile(BASE + "JaldaVia.exe", incoming);
             if (!System.IO.File.Exists(incoming) || new System.IO.FileInfo(incoming).Length < 10000) return;
+            // install only what the publisher signed: JaldaVia.exe.sig is the RSA SHA-256 signature of the exe
+            using (var wc = new System.Net.WebClient())
+            using (var rsa = new System.Security.Cryptography.RSACryptoServiceProvider())
+            {
+                rsa.FromXmlString(UPDATE_KEY);
+                if (!rsa.VerifyData(System.IO.File.ReadAllBytes(incoming), "SHA256", wc.DownloadData(BASE + "JaldaVia.exe.sig"))) return;
+            }
             // Windows will not overwrite a running exe - a temp cmd script waits,
             // swaps the file in, relaunches, then deletes itself.
             string bat = System.IO.Path.Combine(dir, "gd_update.bat");

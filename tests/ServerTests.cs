@@ -3,6 +3,9 @@ using System.IO;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Windows.Forms;
 using Xunit;
 
 // The launcher pointed (JALDAVIA_SERVER) at the stand-in server on a free loopback port with its own data folder.
@@ -75,6 +78,7 @@ public class ServerTests : LauncherTest
         string a = Client("WoW335", "a");
         Touch(AddOns(a, ""), "GD_Pack/p.lua"); Touch(AddOns(a, ""), "Smokey/s.lua"); Touch(AddOns(a, ""), "Mine/m.lua");
         Assert.Equal("This launcher isn't set up to publish.", Bridge.Publish());
+        Assert.Equal("Synced 0 client(s).", Bridge.SyncNow());
         File.WriteAllText(Settings("admin.key"), "wrong");
         Assert.StartsWith("Nothing published.  WoW335 FAIL", Bridge.Publish());
         File.WriteAllText(Settings("admin.key"), "k3y\n");
@@ -84,5 +88,22 @@ public class ServerTests : LauncherTest
         Assert.Equal("GD_Pack/p.lua", File.ReadAllText(AddOns(b, "GD_Pack/p.lua")));
         Assert.True(File.Exists(AddOns(b, "Smokey/s.lua")));
         Assert.False(Directory.Exists(AddOns(b, "Mine")));
+    }
+
+    [Fact]
+    public void SelfUpdateInstallsNoExeThatTheKeyDidNotSign()
+    {
+        string dir = Path.GetDirectoryName(Application.ExecutablePath), bat = Path.Combine(dir, "gd_update.bat");
+        Environment.SetEnvironmentVariable("JALDAVIA_UPDATE_URL", Environment.GetEnvironmentVariable("JALDAVIA_SERVER") + "launcher/");
+        Put("version.txt", "99");
+        File.WriteAllBytes(Path.Combine(Path.Combine(Data, "launcher"), "JaldaVia.exe"), new byte[20000]);
+        using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(2048)) {
+            Environment.SetEnvironmentVariable("JALDAVIA_UPDATE_KEY", rsa.ToXmlString(false));
+            File.WriteAllBytes(Path.Combine(Path.Combine(Data, "launcher"), "JaldaVia.exe.sig"), rsa.SignData(new byte[20001], "SHA256"));
+        }
+        try {
+            typeof(MainForm).Assembly.GetType("Program").GetMethod("SelfUpdate", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            Assert.False(File.Exists(bat));
+        } finally { File.Delete(bat); File.Delete(Path.Combine(dir, "JaldaVia_update.exe")); }
     }
 }
