@@ -96,7 +96,7 @@ public class ServerTests : LauncherTest
         string dir = Path.GetDirectoryName(Application.ExecutablePath), bat = Path.Combine(dir, "gd_update.bat");
         Environment.SetEnvironmentVariable("JALDAVIA_UPDATE_URL", Environment.GetEnvironmentVariable("JALDAVIA_SERVER") + "launcher/");
         Put("version.txt", "99");
-        File.WriteAllBytes(Path.Combine(Path.Combine(Data, "launcher"), "JaldaVia.exe"), new byte[20000]);
+        Put("JaldaVia.exe", new string('x', 20000));
         using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(2048)) {
             Environment.SetEnvironmentVariable("JALDAVIA_UPDATE_KEY", rsa.ToXmlString(false));
             File.WriteAllBytes(Path.Combine(Path.Combine(Data, "launcher"), "JaldaVia.exe.sig"), rsa.SignData(new byte[20001], "SHA256"));
