@@ -1,5 +1,4 @@
 using System;
-// ===== Paths: browse ONCE, saved for good =====
 using System.IO;
 using System.IO.Compression;
 using System.Collections.Generic;

@@ -4,7 +4,7 @@ using Microsoft.Win32;
 
 class Program
 {
-    // 2026-05-17 — Self-update. On launch the exe asks the server for a
+    // Self-update. On launch the exe asks the server for a
     // version number; if it differs from this build it downloads the new exe,
     // checks the publisher's signature, swaps itself out and restarts. Zero user action.
     const string VERSION = "18";
@@ -59,7 +59,7 @@ class Program
     {
         try { System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12; } catch { }
         SelfUpdate();
-        // 2026-05-08 — Force IE11 rendering for this exe so embedded browser
+        // Force IE11 rendering for this exe so embedded browser
         // content respects modern CSS/HTML. Cost: one HKCU registry write per
         // run, idempotent.
         try {
