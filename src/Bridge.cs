@@ -194,8 +194,8 @@ public class Bridge
     public string Publish()
     {
         if (!IsAdmin()) return "This launcher isn't set up to publish.";
-        string KEY;
-        try { KEY = System.IO.File.ReadAllText(AdminKeyPath()).Trim(); } catch { return "Can't read admin key."; }
+        string key;
+        try { key = System.IO.File.ReadAllText(AdminKeyPath()).Trim(); } catch { return "Can't read admin key."; }
         int ok = 0; System.Text.StringBuilder log = new System.Text.StringBuilder();
         foreach (string[] realm in REALMS) {
             string exe = Resolve(realm[1]);
@@ -219,7 +219,7 @@ public class Bridge
                     }
                 }
                 using (WebClient wc = new WebClient()) {
-                    byte[] resp = wc.UploadFile(BASEURL + "publish.php?key=" + Uri.EscapeDataString(KEY) + "&sub=" + realm[1], "POST", tmp);
+                    byte[] resp = wc.UploadFile(BASEURL + "publish.php?key=" + Uri.EscapeDataString(key) + "&sub=" + realm[1], "POST", tmp);
                     string r = System.Text.Encoding.UTF8.GetString(resp);
                     if (r.IndexOf("\"ok\":true") >= 0) { ok++; log.Append(realm[1]+" OK  "); } else log.Append(realm[1]+" FAIL  ");
                 }
