@@ -458,8 +458,7 @@ public class SettingsForm : Form
             subs.Add(sub); boxes.Add(tb);
             Button br = new Button(); br.Text="Browse…"; br.Location=new System.Drawing.Point(514,y-1); br.Size=new System.Drawing.Size(88,24);
             br.FlatStyle=FlatStyle.Flat; br.BackColor=System.Drawing.Color.FromArgb(60,40,110); br.ForeColor=System.Drawing.Color.White;
-            TextBox tbc = tb; string subc = sub;
-            br.Click += delegate(object s,EventArgs e){ string p = b.SetPath(subc); if (!string.IsNullOrEmpty(p)) tbc.Text = p; };
+            br.Click += delegate(object s,EventArgs e){ string p = b.SetPath(sub); if (!string.IsNullOrEmpty(p)) tb.Text = p; };
             Controls.Add(br);
             y += 42;
         }
