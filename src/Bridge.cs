@@ -80,7 +80,7 @@ public class Bridge
     {
         Dictionary<string,string> m = LoadPaths();
         if (m.ContainsKey(sub) && System.IO.File.Exists(m[sub])) return m[sub];
-        // fall back to the of-the-bat placeholder next to the launcher
+        // fall back to the default: WoW.exe in the realm's folder next to the launcher
         return System.IO.Path.Combine(System.IO.Path.Combine(root, sub), "WoW.exe");
     }
     public bool Installed(string sub)
